@@ -226,7 +226,7 @@ namespace FastBWT
 				this.Group = Group;
 				this.DataSize = DataSize;
 				this.Cancel = Cancel;
-				if (InitRegions != null)
+				if (InitRegions != null && InitRegions.Length > 0)
 				{
 					BigRegions = new MemoryNode<Region<uint>> { Data = InitRegions };
 				}
@@ -305,7 +305,7 @@ namespace FastBWT
 						CorrectPointPos -= (uint)DataSize;
 					}
 					uint CorrectPoint = Group[CorrectPointPos];
-					long MaxPos = REnd + 1, MinPos = RStart - 1;
+					long MaxPos = REnd + 1, MinPos = (long)RStart - 1;
 					for (long i = RStart; i < MaxPos; i++)
 					{
 						uint ScanPointerPos = Index[i] + (uint)CurLevel;
