@@ -13,7 +13,6 @@ namespace FastBWT
 		private uint[] Group;
 		private long CurLevel;
 		private List<Region<uint>> RegionsToSort;
-		public readonly List<StatisticStep> Statistics = new List<StatisticStep>();
 
 		public BWT_Medium_Sorter(uint BlockSize)
 		{
