@@ -87,9 +87,9 @@ namespace FastBWT
 					TotalStat[j, k] = Start;
 					for (int i = 0; i < Threads; i++)
 					{
-						uint tmp = PartStats[i][j, k];
+						uint Count = PartStats[i][j, k];
 						PartStats[i][j, k] = Start;
-						Start += tmp;
+						Start += Count;
 					}
 				}
 			}
@@ -236,19 +236,19 @@ namespace FastBWT
 				DateTime Start = DateTime.Now;
 				CurLevel = Stat.Step;
 				ID = Stat.ID;
-				Region<uint>? tmp;
+				Region<uint>? BigRegion;
 				SortingContext Context = this;
 				do
 				{
-					tmp = Context.GetBigRegion();
-					while (tmp != null)
+					BigRegion = Context.GetBigRegion();
+					while (BigRegion != null)
 					{
 						if (Cancel.IsCancellationRequested)
 						{
 							return;
 						}
-						SortRegion(tmp.Value.Start, tmp.Value.End);
-						tmp = Context.GetBigRegion();
+						SortRegion(BigRegion.Value.Start, BigRegion.Value.End);
+						BigRegion = Context.GetBigRegion();
 					}
 					Context = Context.Next;
 				}
@@ -298,24 +298,24 @@ namespace FastBWT
 			{
 				while (true)
 				{
-					uint CorrectPointPos = Index[(RStart + REnd) / 2] + (uint)CurLevel;
-					if (CorrectPointPos >= DataSize)
+					uint PivotPos = Index[(RStart + REnd) / 2] + (uint)CurLevel;
+					if (PivotPos >= DataSize)
 					{
-						CorrectPointPos -= (uint)DataSize;
+						PivotPos -= (uint)DataSize;
 					}
-					uint CorrectPoint = Group[CorrectPointPos];
+					uint PivotGroup = Group[PivotPos];
 					long MaxPos = REnd + 1, MinPos = (long)RStart - 1;
 					for (long i = RStart; i < MaxPos; i++)
 					{
-						uint ScanPointerPos = Index[i] + (uint)CurLevel;
-						if (ScanPointerPos >= DataSize)
+						uint ScanPos = Index[i] + (uint)CurLevel;
+						if (ScanPos >= DataSize)
 						{
-							ScanPointerPos -= (uint)DataSize;
+							ScanPos -= (uint)DataSize;
 						}
-						uint ScanPointer = Group[ScanPointerPos];
-						if (ScanPointer != CorrectPoint)
+						uint ScanGroup = Group[ScanPos];
+						if (ScanGroup != PivotGroup)
 						{
-							if (ScanPointer < CorrectPoint)
+							if (ScanGroup < PivotGroup)
 							{
 								MinPos++;
 								swap(ref Index[MinPos], ref Index[i]);
@@ -371,17 +371,17 @@ namespace FastBWT
 			public void RegroupingTask(StatisticStep Stat)
 			{
 				DateTime Start = DateTime.Now;
-				MemoryNode<Region<uint>> tmp;
-				for (tmp = NewBigRegions; tmp != null; tmp = tmp.Next)
+				MemoryNode<Region<uint>> Node;
+				for (Node = NewBigRegions; Node != null; Node = Node.Next)
 				{
-					for (int i = 0; i < tmp.Data.Length; i++)
+					for (int i = 0; i < Node.Data.Length; i++)
 					{
 						if (Cancel.IsCancellationRequested)
 						{
 							Stat.Duration += (DateTime.Now - Start).TotalSeconds;
 							return;
 						}
-						RemapRegion(tmp.Data[i]);
+						RemapRegion(Node.Data[i]);
 						Stat.Big++;
 					}
 				}
@@ -396,16 +396,16 @@ namespace FastBWT
 				BigRegionsReadPos = 0;
 				BigRegionsWritePos = 0;
 				NewBigRegions = new MemoryNode<Region<uint>> { Data = new Region<uint>[1 << 7] };
-				for (tmp = NewSmallRegions; tmp != null; tmp = tmp.Next)
+				for (Node = NewSmallRegions; Node != null; Node = Node.Next)
 				{
 					if (Cancel.IsCancellationRequested)
 					{
 						Stat.Duration += (DateTime.Now - Start).TotalSeconds;
 						return;
 					}
-					for (int i = 0; i < tmp.Data.Length; i++)
+					for (int i = 0; i < Node.Data.Length; i++)
 					{
-						RemapRegion(tmp.Data[i]);
+						RemapRegion(Node.Data[i]);
 						Stat.Small++;
 					}
 				}
@@ -420,13 +420,13 @@ namespace FastBWT
 				SmallRegionsReadPos = 0;
 				SmallRegionsWritePos = 0;
 				NewSmallRegions = new MemoryNode<Region<uint>> { Data = new Region<uint>[1 << 10] };
-				for (MemoryNode<uint> tmpP = NewPointers; tmpP != null; tmpP = tmpP.Next)
+				for (MemoryNode<uint> PointerNode = NewPointers; PointerNode != null; PointerNode = PointerNode.Next)
 				{
-					foreach (uint point in tmpP.Data)
+					foreach (uint point in PointerNode.Data)
 					{
 						Group[Index[point]] = point;
 					}
-					Stat.Point += (uint)tmpP.Data.Length;
+					Stat.Point += (uint)PointerNode.Data.Length;
 				}
 				PointersWritePos = 0;
 				NewPointers = new MemoryNode<uint> { Data = new uint[1 << 12] };

@@ -96,14 +96,14 @@ namespace FastBWT
 			}
 		}
 
-		private static void Sort(string I, string O, string Indexing, string TimeStamp)
+		private static void Sort(string I, string O, string Indexing, string TimeState)
 		{
 			byte[] Block;
 			if (O == null && Indexing != "-ii")
 			{
 				PrintError(1, "Error: only -ii is posible for console output");
 			}
-			if (O == null && TimeStamp != null)
+			if (O == null && TimeState != null)
 			{
 				PrintError(1, "Error: -t or -stat is forbidden for console output");
 			}
@@ -214,16 +214,16 @@ namespace FastBWT
 			}
 			ostrm.Close();
 
-			if (TimeStamp == "-stat")
+			if (TimeState == "-stat")
 			{
 				foreach (var step in Stats.GroupBy(s => s.Step))
 				{
 					Console.WriteLine("Step: {0}", step.Key);
-					foreach (var tmp in step.OrderBy(i => i.ID))
+					foreach (var Worker in step.OrderBy(i => i.ID))
 					{
 						Console.WriteLine(
 							"  Worker {0}: Big={1}\tSmall={2}\tPoints={3}\tDuration={4:N}",
-							tmp.ID, tmp.Big, tmp.Small, tmp.Point, tmp.Duration);
+							Worker.ID, Worker.Big, Worker.Small, Worker.Point, Worker.Duration);
 					}
 					Console.WriteLine(
 						"  Total: Big={0}\tSmall={1}\tPoints={2}\tDuration={3}\tMax Duration={4}",
@@ -232,20 +232,20 @@ namespace FastBWT
 				}
 				Console.WriteLine("Total time: {0}", (T1 - T0).TotalSeconds);
 			}
-			if (TimeStamp == "-t")
+			if (TimeState == "-t")
 			{
 				Console.WriteLine($"{((T1 - T0).TotalSeconds.ToString("N"))}");
 			}
 		}
 
-		private static void Desort(string I, string O, string Indexing, uint Idx, string TimeStamp)
+		private static void Desort(string I, string O, string Indexing, uint Idx, string TimeState)
 		{
 			byte[] Block;
 			if (Indexing == "-id" && Idx == ulong.MaxValue)
 			{
 				PrintError(1, "Error: Wrong index parameter");
 			}
-			if (O == null && TimeStamp != null)
+			if (O == null && TimeState != null)
 			{
 				PrintError(1, "Error: -t is forbidden for console output");
 			}
@@ -309,18 +309,18 @@ namespace FastBWT
 			}
 			else
 			{
-				byte[] tmp = new byte[1024 * 1024];
+				byte[] bytes = new byte[1024 * 1024];
 				List<byte[]> Parts = new List<byte[]>();
 				int i = 0;
 				int Count;
 				do
 				{
-					Count = strm.Read(tmp, i, 1024 * 1024 - i);
+					Count = strm.Read(bytes, i, 1024 * 1024 - i);
 					i += Count;
 					if (i == 1024 * 1024)
 					{
-						Parts.Add(tmp);
-						tmp = new byte[1024 * 1024];
+						Parts.Add(bytes);
+						bytes = new byte[1024 * 1024];
 						i = 0;
 					}
 				}
@@ -330,7 +330,7 @@ namespace FastBWT
 				{
 					Buffer.BlockCopy(Parts[n], 0, Block, n * 1024 * 1024, 1024 * 1024);
 				});
-				Buffer.BlockCopy(tmp, 0, Block, Parts.Count * 1024 * 1024, i);
+				Buffer.BlockCopy(bytes, 0, Block, Parts.Count * 1024 * 1024, i);
 				if (Indexing == "-ii")
 				{
 					Length = Block.Length - 4;
@@ -367,7 +367,7 @@ namespace FastBWT
 			ostrm.Write(Desorted, 0, (int)Length);
 			ostrm.Close();
 
-			if (TimeStamp == "-t")
+			if (TimeState == "-t")
 			{
 				Console.WriteLine($"{((T1 - T0).TotalSeconds.ToString("N"))}");
 			}
