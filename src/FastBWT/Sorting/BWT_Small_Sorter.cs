@@ -390,7 +390,7 @@ namespace FastBWT
                     var arr = NodeP.Data;
                     foreach (var p in arr)
                         Group[Index[p]] = p;
-                    Stat.Point += (uint)arr.Length;
+                    Stat.Point += arr.Length;
 
                     NodeP = NodeP.Next;
                 }

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -178,8 +177,7 @@ namespace FastBWT
 				for (int i = 0; i < Tasks.Length; i++)
 				{
 					Tasks[i].Wait();
-					StatisticStep Stat = Stats[i];
-					if (Stat.Big > 0 || Stat.Small > 0)
+					if (Stats[i].Big > 0 || Stats[i].Small > 0)
 					{
 						SortComplete = false;
 					}
@@ -350,7 +348,6 @@ namespace FastBWT
 							SortRegion((uint)MaxPos, REnd);
 						}
 						REnd = (uint)MinPos;
-						continue;
 					}
 					else
 					{
@@ -363,7 +360,6 @@ namespace FastBWT
 							break;
 						}
 						RStart = (uint)MaxPos;
-						continue;
 					}
 				}
 			}
@@ -426,7 +422,7 @@ namespace FastBWT
 					{
 						Group[Index[point]] = point;
 					}
-					Stat.Point += (uint)PointerNode.Data.Length;
+					Stat.Point += PointerNode.Data.Length;
 				}
 				PointersWritePos = 0;
 				NewPointers = new MemoryNode<uint> { Data = new uint[1 << 12] };
@@ -477,8 +473,7 @@ namespace FastBWT
 
 			public Region<uint>? GetBigRegion()
 			{
-				Monitor.Enter(this);
-				try
+				lock (this)
 				{
 					if (BigRegions != null)
 					{
@@ -492,16 +487,11 @@ namespace FastBWT
 					}
 					return null;
 				}
-				finally
-				{
-					Monitor.Exit(this);
-				}
 			}
 
 			public int GetSmallRegions(out Region<uint>[] Data, out int Start)
 			{
-				Monitor.Enter(this);
-				try
+				lock (this)
 				{
 					if (SmallRegions != null)
 					{
@@ -519,10 +509,6 @@ namespace FastBWT
 					Data = null;
 					Start = 0;
 					return 0;
-				}
-				finally
-				{
-					Monitor.Exit(this);
 				}
 			}
 		}

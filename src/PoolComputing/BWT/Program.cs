@@ -234,7 +234,7 @@ namespace FastBWT
 			}
 			if (TimeState == "-t")
 			{
-				Console.WriteLine($"{((T1 - T0).TotalSeconds.ToString("N"))}");
+				Console.WriteLine((T1 - T0).TotalSeconds.ToString("N"));
 			}
 		}
 
@@ -369,7 +369,7 @@ namespace FastBWT
 
 			if (TimeState == "-t")
 			{
-				Console.WriteLine($"{((T1 - T0).TotalSeconds.ToString("N"))}");
+				Console.WriteLine((T1 - T0).TotalSeconds.ToString("N"));
 			}
 		}
 
